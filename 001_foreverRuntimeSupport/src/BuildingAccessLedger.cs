@@ -49,10 +49,10 @@ namespace forever.RuntimeSupport
             // The version is checked before construction so it gets its own error code. The list
             // byte is checked by the constructor.
             if (payload[0] is not 1 and not 2) throw new FormatException("building_access_query_version");
-            // new Guid(span) reads the same byte layout that ToByteArray writes, so Encode and
+            // new Guid(bytes) reads the same byte layout that ToByteArray writes, so Encode and
             // Decode round-trip.
-            return new BuildingAccessQuery(new Guid(new ReadOnlySpan<byte>(payload, 1, 16)), new Guid(new ReadOnlySpan<byte>(payload, 17, 16)),
-                new Guid(new ReadOnlySpan<byte>(payload, 33, 16)), (BuildingAccessList)payload[49], new Guid(new ReadOnlySpan<byte>(payload, 50, 16)), payload[0]);
+            return new BuildingAccessQuery(new Guid(new ReadOnlySpan<byte>(payload, 1, 16).ToArray()), new Guid(new ReadOnlySpan<byte>(payload, 17, 16).ToArray()),
+                new Guid(new ReadOnlySpan<byte>(payload, 33, 16).ToArray()), (BuildingAccessList)payload[49], new Guid(new ReadOnlySpan<byte>(payload, 50, 16).ToArray()), payload[0]);
         }
     }
 

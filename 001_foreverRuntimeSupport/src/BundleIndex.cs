@@ -64,4 +64,22 @@ namespace forever.RuntimeSupport
             if (file.Size < 1 || !Regex.IsMatch(file.Sha256, "^[a-f0-9]{64}$") || !Regex.IsMatch(file.Hash, "^[a-f0-9]{32}$")) throw new InvalidDataException("Invalid bundle file integrity metadata.");
         }
     }
+
+    public sealed class BundleFile
+    {
+        [JsonProperty(Required = Required.Always)]
+        public string File { get; set; } = "";
+
+        [JsonProperty(Required = Required.Always)]
+        public long Size { get; set; }
+
+        [JsonProperty(Required = Required.Always)]
+        public uint Crc { get; set; }
+
+        [JsonProperty(Required = Required.Always)]
+        public string Hash { get; set; } = "";
+
+        [JsonProperty(Required = Required.Always)]
+        public string Sha256 { get; set; } = "";
+    }
 }

@@ -94,21 +94,3 @@ public sealed class BundleIndex
             throw new InvalidDataException("Invalid bundle file integrity metadata.");
     }
 }
-
-public sealed class BundleFile
-{
-    [JsonProperty(Required = Required.Always)]
-    public string File { get; set; } = "";
-
-    [JsonProperty(Required = Required.Always)]
-    public long Size { get; set; }
-
-    [JsonProperty(Required = Required.Always)]
-    public uint Crc { get; set; }
-
-    [JsonProperty(Required = Required.Always)]
-    public string Hash { get; set; } = "";
-
-    [JsonProperty(Required = Required.Always)]
-    public string Sha256 { get; set; } = "";
-}
