@@ -141,7 +141,7 @@ public static class MotionTuning
                     NumberStyles.Float, CultureInfo.InvariantCulture, out value) ||
                 !field.Valid(value))
             {
-                error = field == null
+                error = field == null || values.ContainsKey(field.Name)
                     ? "unknown or duplicate motion field " + args[i] : Bounds(field);
                 values.Clear();
                 return false;
