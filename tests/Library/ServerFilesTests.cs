@@ -37,6 +37,7 @@ public class ServerFilesTests : IDisposable
         using var telemetry = new ProcessTelemetry();
         telemetry.Sample();
         Assert.False(telemetry.Metrics().ContainsKey("process_cpu_percent"));
+        Thread.Sleep(20);
         telemetry.Sample();
         var metrics = telemetry.Metrics();
         Assert.True(metrics["process_cpu_percent"] >= 0);
