@@ -43,9 +43,9 @@ namespace forever.RuntimeSupport
         public static string DefaultDirectory() { return Path.Combine(RuntimePaths.StateDirectory(), "building-requests"); }
         public static bool HasIdentity(string root, BuildingRequestIdentity identity) { return identity != null && File.Exists(PathFor(root, identity)); }
         public static bool HasAnyIdentity(string root) { return Directory.Exists(root) && Directory.EnumerateFiles(root, "*" + Extension).Any(); }
-        /// <summary>Reasons after which the outcome of a request is not known (no reason, or the
-        /// answer was lost in transport), so the request is kept and retried under its Id.</summary>
-        public static bool IsAmbiguousReason(string reason) { return reason == "" || reason == "timeout" || reason == "disconnected"; }
+        /// <summary>Reasons after which the outcome of a request is not known: a missing reason (no
+        /// answer arrived), so the request is kept and retried under its Id.</summary>
+        public static bool IsAmbiguousReason(string reason) { return reason == ""; }
 
         public IReadOnlyList<BuildingRequestRecord> ReadAll() { return records.ToArray(); }
 
