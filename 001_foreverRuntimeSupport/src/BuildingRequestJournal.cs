@@ -68,9 +68,7 @@ namespace forever.RuntimeSupport
         /// result that is not final, which leaves the request waiting for its retry.</summary>
         public bool RecordResult(byte[] responseBytes)
         {
-            Guid id; bool final;
-            if (craft) { CraftClientIntentResult result = CraftClientIntentResult.Decode(responseBytes); id = result.Id; final = result.Final; }
-            else { BuildingClientResult result = BuildingClientResult.Decode(responseBytes); id = result.Id; final = result.Final; }
+            Guid id = ResultId(responseBytes, out bool final);
             int index = records.FindIndex(record => record.Id == id);
             if (index < 0) { throw new InvalidOperationException("building_request_result_unknown"); }
             BuildingRequestRecord existing = records[index];
@@ -106,6 +104,12 @@ namespace forever.RuntimeSupport
 
         private Guid RequestId(byte[] requestBytes)
         { return craft ? CraftClientIntent.Decode(requestBytes).Id : BuildingClientRequest.Decode(requestBytes).Id; }
+
+        private Guid ResultId(byte[] responseBytes, out bool final)
+        {
+            if (craft) { CraftClientIntentResult result = CraftClientIntentResult.Decode(responseBytes); final = result.Final; return result.Id; }
+            BuildingClientResult building = BuildingClientResult.Decode(responseBytes); final = building.Final; return building.Id;
+        }
 
         /// <summary>Layout: magic, craft flag, identity fingerprint, record count, then per record
         /// the request, response and conflicting response frames (length -1 for none), and last
@@ -156,7 +160,7 @@ namespace forever.RuntimeSupport
                         // A stored result must decode and answer the request it is stored with.
                         foreach (byte[] frame in new[] { response, conflicting })
                         {
-                            if (frame != null && (craft ? CraftClientIntentResult.Decode(frame).Id : BuildingClientResult.Decode(frame).Id) != id)
+                            if (frame != null && ResultId(frame, out _) != id)
                             { throw new InvalidDataException("building_request_journal_damaged"); }
                         }
                         read.Add(new BuildingRequestRecord(id, request, response, conflicting));

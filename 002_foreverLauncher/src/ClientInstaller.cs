@@ -33,8 +33,10 @@ public sealed class ClientInstaller
         this.trustedKeys = trustedKeys ?? ReleaseTrust.PublicKeys;
     }
 
-    public InstalledClient? Installed => File.Exists(Path.Combine(directory, RecordName))
-        ? JsonConvert.DeserializeObject<InstalledClient>(File.ReadAllText(Path.Combine(directory, RecordName)))
+    string RecordPath => Path.Combine(directory, RecordName);
+
+    public InstalledClient? Installed => File.Exists(RecordPath)
+        ? JsonConvert.DeserializeObject<InstalledClient>(File.ReadAllText(RecordPath))
         : null;
 
     public string ExecutablePath(InstalledClient installed)
@@ -78,7 +80,7 @@ public sealed class ClientInstaller
             var installed = new InstalledClient { Version = release.Version, Executable = release.Executable, Netcode = netcode };
             // 493 is octal 0755, so the client can be started on Linux and macOS.
             PrivateFile.Restrict(ExecutablePath(installed), 493);
-            PrivateFile.WriteAllText(Path.Combine(directory, RecordName), JsonConvert.SerializeObject(installed, Formatting.Indented));
+            PrivateFile.WriteAllText(RecordPath, JsonConvert.SerializeObject(installed, Formatting.Indented));
             log($"{label} {release.Version} installiert: {folder}");
             return installed;
         }
