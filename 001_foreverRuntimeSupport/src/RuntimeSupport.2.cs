@@ -67,10 +67,8 @@ namespace forever.RuntimeSupport
         {
             if (peerPublicKey == null || peerPublicKey.Length != KeySize)
                 throw new ArgumentException("X25519 public key must be 32 bytes.");
-            var agreement = new X25519Agreement();
-            agreement.Init(new X25519PrivateKeyParameters(privateKey, 0));
-            var shared = new byte[agreement.AgreementSize];
-            agreement.CalculateAgreement(new X25519PublicKeyParameters(peerPublicKey, 0), shared, 0);
+            var shared = new byte[KeySize];
+            Org.BouncyCastle.Math.EC.Rfc7748.X25519.ScalarMult(privateKey, 0, peerPublicKey, 0, shared, 0);
             // The loop visits every byte rather than stopping at the first nonzero one. An
             // all-zero result means the peer key contributed nothing, so it is rejected rather
             // than used as key material.

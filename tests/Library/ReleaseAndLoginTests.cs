@@ -84,7 +84,10 @@ public class ReleaseAndLoginTests : IDisposable
         IdentityKey server = IdentityKey.Generate(), client = IdentityKey.Generate();
         Assert.Equal(server.Agree(client.PublicKey), client.Agree(server.PublicKey));
         Assert.Matches("^[0-9a-f]{16}$", IdentityKey.KeyIdOf(server.PublicKey));
-        Assert.ThrowsAny<Exception>(() => server.Agree(new byte[32]));
+        Assert.Throws<System.Security.Cryptography.CryptographicException>(() => server.Agree(new byte[32]));
+        var zeroKeyRequest = LoginProtocol.EncodeRequest(1, client, server.PublicKey, new byte[32], new LoginRequest { Name = "alice" });
+        Array.Clear(zeroKeyRequest, 4, 32);
+        Assert.Null(LoginProtocol.DecodeRequest(server, new byte[32], zeroKeyRequest, out _));
         Assert.Throws<ArgumentException>(() => IdentityKey.FromPrivateKey(new byte[31]));
         var path = Path.Combine(folder, "keys", "client-identity.key");
         var created = IdentityKey.LoadOrCreate(path);
