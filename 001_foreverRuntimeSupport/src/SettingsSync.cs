@@ -40,12 +40,7 @@ namespace forever.RuntimeSupport
         public static string Hash(string content, int maxBytes)
         {
             using (SHA256 sha = SHA256.Create())
-            {
-                byte[] digest = sha.ComputeHash(Encoding.UTF8.GetBytes(Canonicalize(content, maxBytes)));
-                StringBuilder text = new StringBuilder(digest.Length * 2);
-                foreach (byte item in digest) text.Append(item.ToString("x2", System.Globalization.CultureInfo.InvariantCulture));
-                return text.ToString();
-            }
+                return Convert.ToHexString(sha.ComputeHash(Encoding.UTF8.GetBytes(Canonicalize(content, maxBytes)))).ToLowerInvariant();
         }
     }
 }
