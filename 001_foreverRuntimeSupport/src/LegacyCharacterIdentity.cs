@@ -9,9 +9,9 @@ namespace forever.RuntimeSupport
         public static Guid? Resolve(string account)
         {
             var configured = Environment.GetEnvironmentVariable("FOREVER_LEGACY_CHARACTER_MAP");
-            var path = configured ?? Path.Combine(Path.GetTempPath(), "forever.playerdb.json");
+            var path = configured ?? Path.Combine(RuntimePaths.StateDirectory(), "forever.playerdb.json");
             // A missing file is an error only when the environment variable names it. If the
-            // default temp-directory file is absent, there is nothing to migrate.
+            // default file in the per-user state directory is absent, there is nothing to migrate.
             if (!File.Exists(path)) { if (!string.IsNullOrEmpty(configured)) throw new FileNotFoundException("Configured legacy character map is missing; login migration refused."); return null; }
             return ResolveFromFile(account, path);
         }

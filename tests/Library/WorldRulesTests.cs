@@ -94,6 +94,8 @@ public class WorldRulesTests
     public void LegacyCharacterIdentityResolvesExactThenCaseInsensitiveClaims()
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+        var state = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        var shared = Path.Combine(Path.GetTempPath(), "forever.playerdb.json");
         Guid one = Guid.NewGuid(), two = Guid.NewGuid();
         try
         {
@@ -109,11 +111,22 @@ public class WorldRulesTests
             Assert.Throws<FileNotFoundException>(() => LegacyCharacterIdentity.Resolve("amy"));
             File.WriteAllText(path, "{\"Characters\":[]}");
             Assert.Throws<InvalidDataException>(() => LegacyCharacterIdentity.Resolve("amy"));
+            // Unset, the map is read from the per-user state directory, never from the shared temp directory.
+            Environment.SetEnvironmentVariable("FOREVER_LEGACY_CHARACTER_MAP", null);
+            Environment.SetEnvironmentVariable("FOREVER_STATE_DIR", state);
+            File.WriteAllText(shared, $"{{\"Characters\":{{\"amy\":\"{two}\"}}}}");
+            Assert.Null(LegacyCharacterIdentity.Resolve("amy"));
+            Directory.CreateDirectory(state);
+            File.WriteAllText(Path.Combine(state, "forever.playerdb.json"), $"{{\"Characters\":{{\"amy\":\"{one}\"}}}}");
+            Assert.Equal(one, LegacyCharacterIdentity.Resolve("amy"));
         }
         finally
         {
             Environment.SetEnvironmentVariable("FOREVER_LEGACY_CHARACTER_MAP", null);
+            Environment.SetEnvironmentVariable("FOREVER_STATE_DIR", null);
             File.Delete(path);
+            File.Delete(shared);
+            if (Directory.Exists(state)) Directory.Delete(state, true);
         }
     }
 }
