@@ -25,7 +25,7 @@ namespace forever.RuntimeSupport
             var index = JsonConvert.DeserializeObject<BundleIndex>(json, new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Error }) ?? throw new InvalidDataException("Bundle index is empty.");
             // Release must be exactly 64 lowercase hex characters, but only when published. An
             // index with no bundles is rejected.
-            if (index.FormatVersion != 1 || (index.Platform != "Win64" && index.Platform != "Linux64" && index.Platform != "OSX") || string.IsNullOrWhiteSpace(index.UnityVersion) || index.Bundles.Count == 0 || published && !Regex.IsMatch(index.Release, "^[a-f0-9]{64}$")) throw new InvalidDataException("Invalid bundle index version, platform or release.");
+            if (index.FormatVersion != 1 || (index.Platform != "Win64" && index.Platform != "Linux64" && index.Platform != "OSX") || string.IsNullOrWhiteSpace(index.UnityVersion) || index.Bundles.Count == 0 || published && !Regex.IsMatch(index.Release, "^[a-f0-9]{64}\\z")) throw new InvalidDataException("Invalid bundle index version, platform or release.");
             // Names are compared ignoring case, so two files that differ only in letter case count
             // as duplicates. The root file takes part in this check.
             var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -40,7 +40,7 @@ namespace forever.RuntimeSupport
                 // TryParseExact runs first, so ParseExact never sees a key it cannot parse. Any
                 // preview entry also requires an "asset_previews" bundle.
                 foreach (var preview in index.PreviewOutputSha256)
-                    if (!Guid.TryParseExact(Path.GetFileNameWithoutExtension(preview.Key), "N", out _) || preview.Key != AssetPreviewMetadata.PathFor(Guid.ParseExact(Path.GetFileNameWithoutExtension(preview.Key), "N")) || !Regex.IsMatch(preview.Value ?? "", "^[a-f0-9]{64}$") || !index.Bundles.ContainsKey("asset_previews")) throw new InvalidDataException("Invalid preview output/release binding.");
+                    if (!Guid.TryParseExact(Path.GetFileNameWithoutExtension(preview.Key), "N", out _) || preview.Key != AssetPreviewMetadata.PathFor(Guid.ParseExact(Path.GetFileNameWithoutExtension(preview.Key), "N")) || !Regex.IsMatch(preview.Value ?? "", "^[a-f0-9]{64}\\z") || !index.Bundles.ContainsKey("asset_previews")) throw new InvalidDataException("Invalid preview output/release binding.");
             }
             return index;
         }
@@ -53,7 +53,7 @@ namespace forever.RuntimeSupport
             if (string.IsNullOrWhiteSpace(path) || path.Length > 240 || path.StartsWith("/", StringComparison.Ordinal) || path.Contains("\\") || path.Contains(":") || path.Contains("%") || path.Contains("?") || path.Contains("#")) throw new InvalidDataException("Invalid bundle-relative path.");
             // A leading, trailing or doubled '/' produces an empty segment, which fails this
             // pattern. A segment may not start with '.'.
-            foreach (var segment in path.Split('/')) if (segment == "." || segment == ".." || !Regex.IsMatch(segment, "^[a-zA-Z0-9_-][a-zA-Z0-9_.-]*$")) throw new InvalidDataException("Invalid bundle path segment.");
+            foreach (var segment in path.Split('/')) if (segment == "." || segment == ".." || !Regex.IsMatch(segment, "^[a-zA-Z0-9_-][a-zA-Z0-9_.-]*\\z")) throw new InvalidDataException("Invalid bundle path segment.");
             return path;
         }
         static void ValidateFile(BundleFile file)
@@ -61,7 +61,7 @@ namespace forever.RuntimeSupport
             SafeRelativePath(file.File);
             // Both hashes must be lowercase hex: 64 characters for Sha256 and 32 for Hash. Size
             // must be at least 1.
-            if (file.Size < 1 || !Regex.IsMatch(file.Sha256, "^[a-f0-9]{64}$") || !Regex.IsMatch(file.Hash, "^[a-f0-9]{32}$")) throw new InvalidDataException("Invalid bundle file integrity metadata.");
+            if (file.Size < 1 || !Regex.IsMatch(file.Sha256, "^[a-f0-9]{64}\\z") || !Regex.IsMatch(file.Hash, "^[a-f0-9]{32}\\z")) throw new InvalidDataException("Invalid bundle file integrity metadata.");
         }
     }
 

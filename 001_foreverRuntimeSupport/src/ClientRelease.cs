@@ -82,13 +82,13 @@ namespace forever.RuntimeSupport
         {
             // Platform keys are 2 to 16 ASCII letters or digits. They are case-sensitive because
             // the maps compare ordinally.
-            if (!Regex.IsMatch(platform ?? "", "^[A-Za-z0-9]{2,16}$"))
+            if (!Regex.IsMatch(platform ?? "", "^[A-Za-z0-9]{2,16}\\z"))
                 throw new InvalidDataException("Invalid platform key.");
             // Executable must be a relative forward-slash path with no "..". Archive is checked
             // separately through BundleIndex.SafeRelativePath.
             if (release == null ||
                 !IsVersion(release.Version) ||
-                !Regex.IsMatch(release.Sha256 ?? "", "^[a-f0-9]{64}$") ||
+                !Regex.IsMatch(release.Sha256 ?? "", "^[a-f0-9]{64}\\z") ||
                 release.Size <= 0 ||
                 string.IsNullOrWhiteSpace(release.Executable) ||
                 release.Executable.Contains("..") ||
@@ -129,7 +129,7 @@ namespace forever.RuntimeSupport
         public static bool IsVersion(string value)
         {
             return !string.IsNullOrEmpty(value) &&
-                Regex.IsMatch(value, "^[0-9]+(\\.[0-9]+){0,3}$");
+                Regex.IsMatch(value, "^[0-9]+(\\.[0-9]+){0,3}\\z");
         }
 
         /// <summary>
