@@ -63,7 +63,7 @@ public sealed class ProcessTelemetry : IDisposable
         {
             // Resetting the baseline keeps a later CPU figure from spanning the failed interval.
             CpuPercent = null; WorkingSetBytes = null; PrivateBytes = null;
-            VirtualBytes = null; hasBaseline = false;
+            VirtualBytes = null; SampleIntervalSeconds = 0d; hasBaseline = false;
         }
     }
 
