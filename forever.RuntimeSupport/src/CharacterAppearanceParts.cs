@@ -81,7 +81,7 @@ namespace forever.RuntimeSupport
         /// Per-channel skin multipliers, applied only on armor-shader bodies. For "light", R
         /// becomes .92 * 2.415 ≈ 2.22, so channels can exceed 1.
         /// </summary>
-        private static readonly (float A, float B, float C) ArmorSkinGain = (2.415f, 1.783f, 1.274f);
+        private static readonly (float R, float G, float B) ArmorSkinGain = (2.415f, 1.783f, 1.274f);
 
         private static Dictionary<string, string[]> Map(params (string Key, string[] Parts)[] entries)
         {
@@ -172,7 +172,7 @@ namespace forever.RuntimeSupport
                 var skin = SkinColors.FirstOrDefault(c => c.Name == appearance.SkinColor);
                 if (skin.Name != null)
                     rows.Add(body.ArmorShader
-                        ? new AppearanceColor(SkinProperty, skin.R * ArmorSkinGain.A, skin.G * ArmorSkinGain.B, skin.B * ArmorSkinGain.C)
+                        ? new AppearanceColor(SkinProperty, skin.R * ArmorSkinGain.R, skin.G * ArmorSkinGain.G, skin.B * ArmorSkinGain.B)
                         : new AppearanceColor(SkinProperty, skin.R, skin.G, skin.B));
                 var hair = HairColors.FirstOrDefault(c => c.Name == appearance.HairColor);
                 if (hair.Name != null) rows.Add(new AppearanceColor(HairProperty, hair.R, hair.G, hair.B));
@@ -199,8 +199,8 @@ namespace forever.RuntimeSupport
             string Pick(string field, int shift)
             {
                 var values = options.First(o => o.Field == field).Values;
-                int x = (values.Length > 1 && values[0] == "default") ? 1 : 0;
-                return values[x + (int)((hash >> shift) % (uint)(values.Length - x))];
+                int first = (values.Length > 1 && values[0] == "default") ? 1 : 0;
+                return values[first + (int)((hash >> shift) % (uint)(values.Length - first))];
             }
             appearance.Clothing = Pick("Clothing", 1);
             appearance.SkinColor = Pick("SkinColor", 5);

@@ -310,14 +310,14 @@ namespace forever.RuntimeSupport
             text.Append(";state=");
             // This marks where state names begin, so the check below can tell whether any were
             // written.
-            int rows = text.Length;
+            int stateStart = text.Length;
             // Only flag bits that have a name are reported; higher bits are ignored.
             if (this.worstKnown) for (int i = 0; i < this.stateNames.Length; i++) if ((this.worstState & (1 << i)) != 0)
                 {
-                    if (text.Length > rows) text.Append(',');
+                    if (text.Length > stateStart) text.Append(',');
                     text.Append(this.stateNames[i]);
                 }
-            if (text.Length == rows) text.Append(this.worstKnown ? "none" : "unsampled");
+            if (text.Length == stateStart) text.Append(this.worstKnown ? "none" : "unsampled");
             if (!string.IsNullOrEmpty(extra)) text.Append(';').Append(extra);
             int omitted = 0;
             for (int i = 0; i < this.counterNames.Length; i++)

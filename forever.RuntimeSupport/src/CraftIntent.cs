@@ -204,10 +204,10 @@ namespace forever.RuntimeSupport
             if (DefinitionHash.Length != 0 && DefinitionHash.Length != 64) throw new FormatException("craft_intent_invalid");
             foreach (char value in DefinitionHash)
                 if ((value < '0' || value > '9') && (value < 'a' || value > 'f')) throw new FormatException("craft_intent_invalid");
-            bool site = Context == PlayerCraftContext.Inventory;
+            bool inventory = Context == PlayerCraftContext.Inventory;
             if (Id == Guid.Empty || !IdMatchesIssueTime(Id, IssuedUtcTicks) ||
-                ((byte)Context != 0 && !site) ||
-                (site != (SiteId == Guid.Empty)) ||
+                ((byte)Context != 0 && !inventory) ||
+                (inventory != (SiteId == Guid.Empty)) ||
                 !PlayerCraftCatalog.IsKey(Recipe, 128) ||
                 Cycles < 1 || Cycles > 10)
                 throw new FormatException("craft_intent_invalid");

@@ -252,7 +252,7 @@ namespace forever.RuntimeSupport
         public static List<(int Index, string Category, string Label)> VisibleRows(
             IReadOnlyList<string> assets, string query, string category)
         {
-            var rows = new List<(int, string, string)>();
+            var rows = new List<(int Index, string Category, string Label)>();
             for (int i = 0; i < assets.Count; i++)
             {
                 string itemCategory = DesignerPlacement.Category(assets[i]);
@@ -265,10 +265,10 @@ namespace forever.RuntimeSupport
             // Sorts by category, then label ignoring case, then asset path, then original index,
             // so ties always resolve the same way.
             rows.Sort((a, b) => {
-                int result = string.CompareOrdinal(a.Item2, b.Item2);
-                if (result == 0) result = string.Compare(a.Item3, b.Item3, StringComparison.OrdinalIgnoreCase);
-                if (result == 0) result = string.CompareOrdinal(assets[a.Item1], assets[b.Item1]);
-                return result == 0 ? a.Item1.CompareTo(b.Item1) : result;
+                int result = string.CompareOrdinal(a.Category, b.Category);
+                if (result == 0) result = string.Compare(a.Label, b.Label, StringComparison.OrdinalIgnoreCase);
+                if (result == 0) result = string.CompareOrdinal(assets[a.Index], assets[b.Index]);
+                return result == 0 ? a.Index.CompareTo(b.Index) : result;
             });
             return rows;
         }

@@ -154,16 +154,16 @@ namespace forever.RuntimeSupport
 
         public static byte[] DeriveKey(byte[] sharedSecret, byte[] challenge, string direction, byte[] clientPublicKey, byte[] serverPublicKey)
         {
-            var info = Encoding.UTF8.GetBytes(direction);
+            var label = Encoding.UTF8.GetBytes(direction);
             // This buffer is passed as HKDF info, and the challenge is the HKDF salt. Binding the
             // direction label and both public keys means each direction and each key pair gets its
             // own 32-byte key.
-            var salt = new byte[info.Length + clientPublicKey.Length + serverPublicKey.Length];
-            Buffer.BlockCopy(info, 0, salt, 0, info.Length);
-            Buffer.BlockCopy(clientPublicKey, 0, salt, info.Length, clientPublicKey.Length);
-            Buffer.BlockCopy(serverPublicKey, 0, salt, info.Length + clientPublicKey.Length, serverPublicKey.Length);
+            var info = new byte[label.Length + clientPublicKey.Length + serverPublicKey.Length];
+            Buffer.BlockCopy(label, 0, info, 0, label.Length);
+            Buffer.BlockCopy(clientPublicKey, 0, info, label.Length, clientPublicKey.Length);
+            Buffer.BlockCopy(serverPublicKey, 0, info, label.Length + clientPublicKey.Length, serverPublicKey.Length);
             var hkdf = new HkdfBytesGenerator(new Sha3Digest(256));
-            hkdf.Init(new HkdfParameters(sharedSecret, challenge, salt));
+            hkdf.Init(new HkdfParameters(sharedSecret, challenge, info));
             var key = new byte[ChallengeSize];
             hkdf.GenerateBytes(key, 0, key.Length);
             return key;

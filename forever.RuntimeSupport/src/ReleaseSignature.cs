@@ -23,9 +23,9 @@ namespace forever.RuntimeSupport {
         /// Both halves are base64 of 32 raw bytes, the only form IsKey and Decode accept.
         /// </summary>
         public static void GenerateKey(out string privateKey, out string publicKey) {
-            var generator = new Ed25519PrivateKeyParameters(new SecureRandom());
-            privateKey = Convert.ToBase64String(generator.GetEncoded());
-            publicKey = Convert.ToBase64String(generator.GeneratePublicKey().GetEncoded());
+            var key = new Ed25519PrivateKeyParameters(new SecureRandom());
+            privateKey = Convert.ToBase64String(key.GetEncoded());
+            publicKey = Convert.ToBase64String(key.GeneratePublicKey().GetEncoded());
         }
 
         public static string PublicKeyOf(string privateKey) {
