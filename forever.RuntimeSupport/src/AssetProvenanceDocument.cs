@@ -44,7 +44,7 @@ namespace forever.RuntimeSupport
                 schemaVersion.Value<int>() != 1 ||
                 !(root["sources"] is JToken sources) || sources.Type != JTokenType.Array)
                 throw new InvalidDataException("Unsupported or incomplete asset provenance document.");
-            var document = ((JToken)root).ToObject<AssetProvenanceDocument>();
+            var document = root.ToObject<AssetProvenanceDocument>();
             if (document == null)
                 throw new InvalidDataException("Asset provenance document is null.");
             // A JSON null inside "sources" deserializes to a null element; rejecting it here lets

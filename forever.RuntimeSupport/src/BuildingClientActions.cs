@@ -309,8 +309,7 @@ namespace forever.RuntimeSupport
         /// <summary>Mirrors the host's closed refusal vocabulary for safe display only.</summary>
         public static BuildingRefusalCategory Categorize(string reason)
         {
-            string r = reason ?? "";
-            switch (r)
+            switch (reason ?? "")
             {
                 case "ok": return BuildingRefusalCategory.None;
                 case "missing_items": case "nothing_to_deliver": case "no_consignment": return BuildingRefusalCategory.Materials;

@@ -256,7 +256,7 @@ namespace forever.RuntimeSupport
             catch (FormatException) { return false; }
             // The stored digest length, 16 to 64 bytes, is also the length recomputed below, so
             // records with any digest size in that range still verify.
-            if (salt.Length < 8 || expected.Length < SaltSize || expected.Length > 64) return false;
+            if (salt.Length < 8 || expected.Length < 16 || expected.Length > 64) return false;
             return FixedTimeEquals(Compute(password, salt, memory, iterations, parallelism, expected.Length), expected);
         }
 
@@ -571,8 +571,7 @@ namespace forever.RuntimeSupport
         {
             // Rounds up to whole 64-unit steps, then clamps to 128..768. For example, 300 gives
             // ceil(4.69) = 5, so 5 * 64 = 320.
-            var side = Math.Max(128, Math.Min(768, (int)Math.Ceiling(displayedSize / 64f) * MaximumLabels));
-            return side;
+            return Math.Max(128, Math.Min(768, (int)Math.Ceiling(displayedSize / 64f) * 64));
         }
 
         public static void NormalizePan(ref float east, ref float north)

@@ -72,10 +72,10 @@ public sealed class ProcessTelemetry : IDisposable
         // Values that are unavailable are left out rather than reported as zero.
         Dictionary<string, double> metrics = new Dictionary<string, double>
         {
-            ["process_instance"] = (double)InstanceId,
-            ["process_node"] = (double)NodeId,
-            ["process_pid"] = (double)ProcessId,
-            ["process_cpus"] = (double)LogicalProcessors,
+            ["process_instance"] = InstanceId,
+            ["process_node"] = NodeId,
+            ["process_pid"] = ProcessId,
+            ["process_cpus"] = LogicalProcessors,
             ["process_interval_s"] = SampleIntervalSeconds,
             ["process_managed_bytes"] = ManagedBytes
         };

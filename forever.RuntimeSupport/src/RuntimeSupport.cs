@@ -21,9 +21,8 @@ namespace forever.RuntimeSupport
             // Built fresh on each call from the appearance catalogue plus the three Polytope
             // bodies, with ordinal de-duplication so a key the catalogue already lists appears
             // once.
-            return System.Linq.Enumerable
-                .Concat(CharacterAppearanceCatalog.BodyKeys(),
-                    new[] { PolytopePriest, PolytopePlagueDoctor, PolytopeZombie })
+            return CharacterAppearanceCatalog.BodyKeys()
+                .Concat(new[] { PolytopePriest, PolytopePlagueDoctor, PolytopeZombie })
                 .Distinct(StringComparer.Ordinal).ToArray();
         }
 
@@ -44,7 +43,7 @@ namespace forever.RuntimeSupport
         /// <summary>Whether a body is one of the source-generated bodies.</summary>
         public static bool IsSourceLocalBody(string body)
         {
-            return System.Linq.Enumerable.Contains(SourceLocalBodies(), body, StringComparer.Ordinal);
+            return SourceLocalBodies().Contains(body, StringComparer.Ordinal);
         }
 
         /// <summary>Whether the body key is a supported character, regardless of local cache state.</summary>
@@ -52,7 +51,7 @@ namespace forever.RuntimeSupport
         {
             // Null is rejected here before the ordinal lookup, so a null key is never a supported
             // character.
-            return body != null && System.Linq.Enumerable.Contains(SupportedCharacterKeys(), body, StringComparer.Ordinal);
+            return body != null && SupportedCharacterKeys().Contains(body, StringComparer.Ordinal);
         }
 
         /// <summary>Whether a selected character key is structurally safe before install.</summary>
