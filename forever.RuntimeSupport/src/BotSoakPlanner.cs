@@ -124,7 +124,7 @@ namespace forever.RuntimeSupport
                 // Defaults are house 45, wood 20 and 10 for the others; an explicit ":minutes"
                 // replaces them.
                 var minutes = parts[0] == "house" ? 45 : parts[0] == "wood" ? 20 : 10;
-                if (parts.Length == 2 && (!int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out minutes) || minutes is < 1 or > 24 * 60))
+                if (parts.Length == 2 && (!int.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out minutes) || minutes is < 1 or > BotCycleCommand.MaxMinutes))
                     throw new ArgumentException("Profile minutes must be between 1 and 1440.");
                 parsed.Add((parts[0], minutes));
             }
@@ -143,7 +143,7 @@ namespace forever.RuntimeSupport
             if (host == null || host.Length != 11 || !host.StartsWith("bothost", StringComparison.Ordinal)) throw new ArgumentException("Expected host bothostNNNN.", nameof(host));
             for (var index = 7; index < host.Length; ++index)
                 if (host[index] is < '0' or > '9') throw new ArgumentException("Expected host bothostNNNN.", nameof(host));
-            if (slot is < 1 or > 100) throw new ArgumentOutOfRangeException(nameof(slot));
+            if (slot is < 1 or > BotCycleCommand.MaxSlot) throw new ArgumentOutOfRangeException(nameof(slot));
             return "bot" + host.Substring(7) + slot.ToString("D3", CultureInfo.InvariantCulture);
         }
     }

@@ -40,7 +40,7 @@ namespace forever.RuntimeSupport
                 // TryParseExact runs first, so ParseExact never sees a key it cannot parse. Any
                 // preview entry also requires an "asset_previews" bundle.
                 foreach (var preview in index.PreviewOutputSha256)
-                    if (!Guid.TryParseExact(Path.GetFileNameWithoutExtension(preview.Key), "N", out _) || preview.Key != AssetPreviewMetadata.PathFor(Guid.ParseExact(Path.GetFileNameWithoutExtension(preview.Key), "N")) || !Regex.IsMatch(preview.Value ?? "", "^[a-f0-9]{64}\\z") || !index.Bundles.ContainsKey("asset_previews")) throw new InvalidDataException("Invalid preview output/release binding.");
+                    if (!Guid.TryParseExact(Path.GetFileNameWithoutExtension(preview.Key), "N", out _) || preview.Key != AssetPreviewMetadata.PathFor(Guid.ParseExact(Path.GetFileNameWithoutExtension(preview.Key), "N")) || !Regex.IsMatch(preview.Value ?? "", "^[a-f0-9]{64}\\z") || !index.Bundles.ContainsKey(AssetPreviewMetadata.Bundle)) throw new InvalidDataException("Invalid preview output/release binding.");
             }
             return index;
         }

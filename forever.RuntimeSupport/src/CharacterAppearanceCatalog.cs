@@ -30,7 +30,7 @@ namespace forever.RuntimeSupport
         /// These bodies are accepted but have no modular parts. ValuesFor gives them only "none" or
         /// "default".
         /// </summary>
-        private static readonly string[] FixedBodies = { "ual_mannequin" };
+        private static readonly string[] FixedBodies = { CharacterBodyAssets.UalMannequin };
 
         /// <summary>
         /// Peasant male comes first, so it is the first Body value. Distinct drops its repeat from

@@ -122,16 +122,16 @@ namespace forever.RuntimeSupport
         /// </summary>
         private static readonly ModularBody[] Bodies =
         {
-            ArmorBody("polytope_male", "Male", new[] { "hair_01", "hair_20" }, new[] { "beard_01", "beard_20" }),
-            ArmorBody("polytope_female", "Female", new[] { "hair_01", "hair_30" }, None),
-            new ModularBody("polytope_peasant_male", false, None, Map(("none", None)), Map(("none", None)),
+            ArmorBody(PolytopeMale, "Male", new[] { "hair_01", "hair_20" }, new[] { "beard_01", "beard_20" }),
+            ArmorBody(PolytopeFemale, "Female", new[] { "hair_01", "hair_30" }, None),
+            new ModularBody(PolytopePeasantMale, false, None, Map(("none", None)), Map(("none", None)),
                 Map(("peasant_01", Slots("PT_Male_", "Peasant_01", "head", "upper", "lower")),
                     ("naked", Slots("PT_Male_Naked", "", "head", "upper", "lower"))), Map(("none", None)), true),
-            new ModularBody("polytope_peasant_female", false, None, Map(("none", None)), Map(("none", None)),
+            new ModularBody(PolytopePeasantFemale, false, None, Map(("none", None)), Map(("none", None)),
                 Map(("peasant_01_skirt", new[] { "PT_Female_Peasant_01_head", "PT_Female_Peasant_01_upper_short", "PT_Female_Peasant_01_lower_skirt" }),
                     ("peasant_01_pants", new[] { "PT_Female_Peasant_01_head", "PT_Female_Peasant_01_upper_short", "PT_Female_Peasant_01_lower_pants" }),
                     ("naked", new[] { "PT_Female_Naked_head", "PT_Female_Naked_upper_short", "PT_Female_Naked_lower_pants" })), Map(("none", None)), true),
-            new ModularBody("polytope_skeleton", false, new[] { "PT_Male_Skeleton_01_head", "PT_Male_Skeleton_01_upper", "PT_Male_Skeleton_01_lower" },
+            new ModularBody(PolytopeSkeleton, false, new[] { "PT_Male_Skeleton_01_head", "PT_Male_Skeleton_01_upper", "PT_Male_Skeleton_01_lower" },
                 Map(("none", None)), Map(("none", None)), Map(("default", None)), Map(("none", None)), false),
         };
 

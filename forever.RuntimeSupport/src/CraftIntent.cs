@@ -195,8 +195,8 @@ namespace forever.RuntimeSupport
 
         /// <summary>
         /// The hash is either empty or exactly 64 lowercase hex characters. Context must be
-        /// Inventory or have byte value 0. Inventory requires SiteId to be Guid.Empty, and the
-        /// other accepted context requires a non-empty SiteId. Cycles run from 1 to 10.
+        /// Inventory or Worksite. Inventory requires SiteId to be Guid.Empty, and Worksite
+        /// requires a non-empty SiteId. Cycles run from 1 to 10.
         /// </summary>
         private void Validate()
         {
@@ -206,10 +206,10 @@ namespace forever.RuntimeSupport
                 if ((value < '0' || value > '9') && (value < 'a' || value > 'f')) throw new FormatException("craft_intent_invalid");
             bool inventory = Context == PlayerCraftContext.Inventory;
             if (Id == Guid.Empty || !IdMatchesIssueTime(Id, IssuedUtcTicks) ||
-                ((byte)Context != 0 && !inventory) ||
+                (Context != PlayerCraftContext.Worksite && !inventory) ||
                 (inventory != (SiteId == Guid.Empty)) ||
-                !PlayerCraftCatalog.IsKey(Recipe, 128) ||
-                Cycles < 1 || Cycles > 10)
+                !PlayerCraftCatalog.IsKey(Recipe, PlayerCraftRequest.MaxRecipeLength) ||
+                Cycles < 1 || Cycles > PlayerCraftCatalog.MaxCycles)
                 throw new FormatException("craft_intent_invalid");
         }
 

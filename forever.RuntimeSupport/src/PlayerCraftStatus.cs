@@ -86,7 +86,7 @@ public sealed class PlayerCraftStatus
         // at one year (31,536,000 s). Cycles may reach 10000, beyond a request's MaxCycles.
         if ((byte)Phase > 7 || Recipe == null || Worksite == null ||
             Inputs == null || Outputs == null || Recipe.Length > PlayerCraftRequest.MaxRecipeLength ||
-            Worksite.Length > 128 || Inputs.Length > 768 || Outputs.Length > 768 ||
+            Worksite.Length > PlayerCraftCatalog.MaxKeyLength || Inputs.Length > 768 || Outputs.Length > 768 ||
             Cycles < 0 || Cycles > 10000 || !Finite(ElapsedSeconds) ||
             !Finite(DurationSeconds) ||
             ElapsedSeconds < 0f || DurationSeconds < 0f || ElapsedSeconds > DurationSeconds ||

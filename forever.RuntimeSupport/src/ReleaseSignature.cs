@@ -86,7 +86,7 @@ namespace forever.RuntimeSupport {
             try {
                 signature = JsonConvert.DeserializeObject<ReleaseSignatureFile>(signatureJson);
                 // Any algorithm other than "Ed25519" is rejected before the signature is decoded.
-                if (signature == null || signature.Algorithm != "Ed25519") {
+                if (signature == null || signature.Algorithm != ReleaseSignatureFile.Ed25519) {
                     error = "unsupported signature algorithm";
                     return false;
                 }

@@ -59,7 +59,7 @@ namespace forever.RuntimeSupport {
         void Validate() {
             // An empty id is rejected, species must pass the catalog key check with limit 128, and
             // NaN or infinite coordinates are refused.
-            if (Id == Guid.Empty || !PlayerCraftCatalog.IsKey(Species, 128)
+            if (Id == Guid.Empty || !PlayerCraftCatalog.IsKey(Species, PlayerCraftCatalog.MaxKeyLength)
                 || !Finite(X) || !Finite(Y) || !Finite(Z))
                 throw new FormatException("plant_request_invalid");
         }

@@ -177,7 +177,7 @@ namespace forever.RuntimeSupport {
         }
 
         public static string FallbackAssetUrl { get; set; } =
-            "http://127.0.0.1:5080/a/b/";
+            DefaultAssetUrl;
 
         public static Uri AssetBaseUri() => ValidateAssetUri(SelectedAssetUrl
             ?? Option(Environment.GetCommandLineArgs(), "-assetBundleBaseUrl")

@@ -6,7 +6,7 @@ namespace forever.RuntimeSupport
     /// <summary>Pure character body catalogue and AssetBundle identity.</summary>
     public static class CharacterBodyAssets
     {
-        public const string DefaultBody = "polytope_peasant_male";
+        public const string DefaultBody = CharacterAppearanceParts.PolytopePeasantMale;
         public const string RetiredCapsuleBody = "simplecharacter2";
         public const string UalMannequin = "ual_mannequin";
         public const string PolytopePriest = "polytope_priest";
