@@ -411,9 +411,9 @@ namespace forever.RuntimeSupport
         private readonly byte[] request;
         private readonly byte[] response;
         private readonly byte[] conflictingResponse;
-        internal BuildingRequestRecord(System.Guid id, byte[] request, byte[] response, byte[] conflictingResponse = null)
+        internal BuildingRequestRecord(Guid id, byte[] request, byte[] response, byte[] conflictingResponse = null)
         { Id = id; this.request = (byte[])request.Clone(); this.response = response == null ? null : (byte[])response.Clone(); this.conflictingResponse = conflictingResponse == null ? null : (byte[])conflictingResponse.Clone(); }
-        public System.Guid Id { get; }
+        public Guid Id { get; }
         /// <summary>
         /// A record is terminal exactly when a response frame was stored.
         /// </summary>

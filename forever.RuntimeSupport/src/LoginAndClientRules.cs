@@ -53,7 +53,7 @@ namespace forever.RuntimeSupport
                 // The file holds the base64 private key. A wrong decoded length throws from
                 // FromPrivateKey.
                 try { stored = Convert.FromBase64String(File.ReadAllText(path).Trim()); }
-                catch (FormatException) { throw new System.IO.InvalidDataException("Identity key file is damaged: " + path); }
+                catch (FormatException) { throw new InvalidDataException("Identity key file is damaged: " + path); }
                 return FromPrivateKey(stored);
             }
 

@@ -9,7 +9,7 @@ namespace forever.RuntimeSupport {
         /// often than that.
         /// </summary>
         public const int LifetimeSeconds = 15;
-        public static string DefaultPath => System.IO.Path.Combine(RuntimePaths.ConfigurationDirectory(), "status", "server-ready.txt");
+        public static string DefaultPath => Path.Combine(RuntimePaths.ConfigurationDirectory(), "status", "server-ready.txt");
 
         public static void Write(string path, DateTime utcNow, bool? registrationOpen = null) {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));

@@ -68,7 +68,7 @@ namespace forever.RuntimeSupport {
             // Rows added directly to the list can exceed the cap; the excess is dropped from the
             // end and counted.
             while (Rows.Count > MaxRows) { Rows.RemoveAt(Rows.Count - 1); Omitted++; }
-            const Newtonsoft.Json.Formatting style = Newtonsoft.Json.Formatting.None;
+            const Formatting style = Formatting.None;
             var json = JsonConvert.SerializeObject(this, style);
             // Drops the last row and re-serialises until the text fits 48 * 1024 = 49152 bytes;
             // each drop adds one to Omitted.
@@ -84,7 +84,7 @@ namespace forever.RuntimeSupport {
             // Uses the same byte cap as Serialize. MaxDepth 8 limits nesting.
             if (json == null || System.Text.Encoding.UTF8.GetByteCount(json) > MaxJsonBytes)
                 throw new ArgumentException("Process snapshot too large.");
-            var settings = new Newtonsoft.Json.JsonSerializerSettings { MaxDepth = 8 };
+            var settings = new JsonSerializerSettings { MaxDepth = 8 };
             var result = JsonConvert.DeserializeObject<ServerProcessSnapshot>(json, settings)
                 ?? throw new ArgumentException("Missing process snapshot.");
             // An explicit "Rows": null is rejected along with oversized lists.

@@ -35,12 +35,12 @@ namespace forever.RuntimeSupport {
                 int number;
                 if (key == "pid") {
                     // The pid must be positive and is the only required key.
-                    if (!int.TryParse(value, System.Globalization.NumberStyles.None,
+                    if (!int.TryParse(value, NumberStyles.None,
                             CultureInfo.InvariantCulture, out number) || number <= 0)
                         return null;
                     request.ProcessId = number; found = true;
                 } else if (key == "drain") {
-                    if (!int.TryParse(value, System.Globalization.NumberStyles.None,
+                    if (!int.TryParse(value, NumberStyles.None,
                             CultureInfo.InvariantCulture, out number)) return null;
                     // NumberStyles.None excludes negatives, and values above 600 are clamped, so
                     // drain stays within 0..600. Without a drain line it remains 15.
@@ -55,7 +55,7 @@ namespace forever.RuntimeSupport {
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             // A unique temporary name keeps concurrent writers off each other's file before the
             // replace.
-            var temporary = target + "." + System.Guid.NewGuid().ToString("N") + ".tmp";
+            var temporary = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
             // Written without a BOM, so the file holds only the key lines.
             File.WriteAllText(temporary, request.Format(), new UTF8Encoding(false));
             if (File.Exists(target)) File.Replace(temporary, target, null);
