@@ -6,11 +6,11 @@ using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Agreement;
 using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Modes;
 using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Math.EC.Rfc7748;
 using Org.BouncyCastle.Security;
 
 namespace forever.RuntimeSupport
@@ -68,7 +68,7 @@ namespace forever.RuntimeSupport
             if (peerPublicKey == null || peerPublicKey.Length != KeySize)
                 throw new ArgumentException("X25519 public key must be 32 bytes.");
             var shared = new byte[KeySize];
-            Org.BouncyCastle.Math.EC.Rfc7748.X25519.ScalarMult(privateKey, 0, peerPublicKey, 0, shared, 0);
+            X25519.ScalarMult(privateKey, 0, peerPublicKey, 0, shared, 0);
             // The loop visits every byte rather than stopping at the first nonzero one. An
             // all-zero result means the peer key contributed nothing, so it is rejected rather
             // than used as key material.
